@@ -684,7 +684,7 @@ namespace plugins
                 SalvaArquivoConsultaRps_ChaveDPS(dest.infDPS.Id, declaracaoOrig.Prestador.CpfCnpj.Item, infRps.IdentificacaoRps);
 
                 dest.infDPS.tpAmb = TSTipoAmbiente.Item1;
-                dest.infDPS.dhEmi = declaracaoOrig.Rps.DataEmissao.ToString("yyyy-MM-ddThh:mm:ss") + strTimeZone;
+                dest.infDPS.dhEmi = declaracaoOrig.Rps.DataEmissao.ToString("yyyy-MM-ddTHH:mm:ss") + strTimeZone;
 
                 string dtEmissao = declaracaoOrig.Rps.DataEmissao.ToString();
                 Log.WriteLine("DataEmissao: " + dtEmissao);
@@ -956,6 +956,7 @@ namespace plugins
                     dest.infDPS.interm.CAEPF = null;
                     dest.infDPS.interm.IM = declaracaoOrig.Intermediario.IdentificacaoIntermediario.InscricaoMunicipal;
                     dest.infDPS.interm.xNome = declaracaoOrig.Intermediario.RazaoSocial;
+                    dest.infDPS.interm.end = new TCEndereco();
                     dest.infDPS.interm.end.xLgr = null;
                     dest.infDPS.interm.end.nro = null;
                     dest.infDPS.interm.end.xCpl = null;
