@@ -373,7 +373,7 @@ namespace plugins
             {
                 try
                 {
-                    StreamReader arq = new StreamReader(pathArquivoControle + "\\" + chave);
+                    using StreamReader arq = new StreamReader(pathArquivoControle + "\\" + chave);
                     string rpsSerie = arq.ReadLine();
                     string[] partesRpsSerie = rpsSerie.Split('|');
                     chaveAcesso = arq.ReadLine();
@@ -443,7 +443,7 @@ namespace plugins
                 Log.WriteLine("Encontrado arquivo: controle\\" + chave);
                 try
                 {
-                    StreamReader arq = new StreamReader("controle\\" + chave);
+                    using StreamReader arq = new StreamReader("controle\\" + chave);
                     string rpsSerie = arq.ReadLine();
                     string[] partesRpsSerie = rpsSerie.Split('|');
                     chaveAcesso = arq.ReadLine();
@@ -547,14 +547,14 @@ namespace plugins
                 infNFSe.cLocIncid = envio.ComplementoLote.DadosPrestador.Endereco.CodigoMunicipio.ToString();
                 infNFSe.xLocPrestacao = envio.ComplementoLote.NomeMunicipioPrestador;
                 infNFSe.nNFSe = "0";
-                infNFSe.nDFSe = orig.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Numero;
+                infNFSe.nDFSe = orig.LoteRps.ListaRps[i].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Numero;
                 infNFSe.xLocIncid = envio.ComplementoLote.NomeMunicipioPrestador;
-                infNFSe.xTribNac = orig.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Servico.ItemListaServico;
+                infNFSe.xTribNac = orig.LoteRps.ListaRps[i].InfDeclaracaoPrestacaoServico.Servico.ItemListaServico;
                 infNFSe.verAplic = "1";
                 infNFSe.ambGer = TSAmbGeradorNFSe.Item1;
                 infNFSe.tpEmis = TSTipoEmissao.Item1;
                 infNFSe.cStat = TStat.Item100;
-                infNFSe.dhProc = orig.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.DataEmissao.ToString("yyyy-MM-dd'T'HH:mm:ss") + strTimeZone;
+                infNFSe.dhProc = orig.LoteRps.ListaRps[i].InfDeclaracaoPrestacaoServico.Rps.DataEmissao.ToString("yyyy-MM-dd'T'HH:mm:ss") + strTimeZone;
                 // Emitente
                 TCEmitente emitente = new TCEmitente();
                 emitente.ItemElementName = (nfse_beldavikws_rtc_NFSe_v1_00.ItemChoiceType)(declaracaoOrig.Prestador.CpfCnpj.ItemElementName == nfsetipos.ItemChoiceType.Cnpj ? 0 : 1);
@@ -585,8 +585,8 @@ namespace plugins
                 valores.vISSQN = declaracaoOrig.Servico.Valores.ValorIss.ToString().Replace(",", ".");
                 infNFSe.valores = valores;
 
-                String anoEmissao = orig.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.DataEmissao.ToString("yy");
-                String mesEmissao = orig.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.DataEmissao.ToString("MM");
+                String anoEmissao = orig.LoteRps.ListaRps[i].InfDeclaracaoPrestacaoServico.Rps.DataEmissao.ToString("yy");
+                String mesEmissao = orig.LoteRps.ListaRps[i].InfDeclaracaoPrestacaoServico.Rps.DataEmissao.ToString("MM");
 
                 infNFSe.Id = "NFS"
                              + infNFSe.cLocIncid + "1" + tpinsc + envio.EnviarLoteRpsEnvio.LoteRps.CpfCnpj.Item.PadLeft(14, '0')
@@ -646,7 +646,7 @@ namespace plugins
                 outrasRetencoes = valores.OutrasRetencoes;
             }
 
-            vValorLiquidoNfse = (valorServicos - descontoCondicionado - descontoIncodicionado - issRetido - ValorIr - ret_vCsll);
+            vValorLiquidoNfse = (valorServicos - descontoCondicionado - descontoIncodicionado - issRetido - ValorIr - ret_vCsll - outrasRetencoes);
 
             return vValorLiquidoNfse.ToString("#0.00");
         }
@@ -677,9 +677,9 @@ namespace plugins
                 dest.infDPS.Id = "DPS" +
                           envio.ComplementoLote.DadosPrestador.Endereco.CodigoMunicipio +
                           "2" +
-                          orig.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Prestador.CpfCnpj.Item +
-                          orig.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Serie.PadLeft(5, '0') +
-                          orig.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Numero.PadLeft(15, '0');
+                          orig.LoteRps.ListaRps[i].InfDeclaracaoPrestacaoServico.Prestador.CpfCnpj.Item +
+                          orig.LoteRps.ListaRps[i].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Serie.PadLeft(5, '0') +
+                          orig.LoteRps.ListaRps[i].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Numero.PadLeft(15, '0');
 
                 SalvaArquivoConsultaRps_ChaveDPS(dest.infDPS.Id, declaracaoOrig.Prestador.CpfCnpj.Item, infRps.IdentificacaoRps);
 
@@ -1063,10 +1063,10 @@ namespace plugins
 
                 dest.infDPS.valores.trib.tribMun.tpImunidadeSpecified = false;
 
-                //6 == Imunidade e 7 == Exigibilidade Suspensa
-                if (declaracaoOrig.Servico.ExigibilidadeISS.Equals((SByte.Parse("6"))) || declaracaoOrig.Servico.ExigibilidadeISS.Equals((SByte.Parse("7"))))
+                //5 == Imunidade, 6 e 7 == Exigibilidade Suspensa
+                if (declaracaoOrig.Servico.ExigibilidadeISS.Equals((SByte.Parse("5"))) || declaracaoOrig.Servico.ExigibilidadeISS.Equals((SByte.Parse("6"))) || declaracaoOrig.Servico.ExigibilidadeISS.Equals((SByte.Parse("7"))))
                 {
-                    dest.infDPS.valores.trib.tribMun.tpImunidadeSpecified = true;
+                    dest.infDPS.valores.trib.tribMun.tpImunidadeSpecified = declaracaoOrig.Servico.ExigibilidadeISS.Equals((SByte.Parse("5")));
                     dest.infDPS.valores.trib.tribMun.exigSusp = new TCExigSuspensa();
 
                     string tpImunidadeISS = FunGenericas.BuscaCampoComplementoRps(envio, "tpImunidadeISS", infRps.IdentificacaoRps.Numero, infRps.IdentificacaoRps.Serie, Convert.ToInt32(infRps.IdentificacaoRps.Tipo));
@@ -1109,6 +1109,9 @@ namespace plugins
 
                     switch (declaracaoOrig.Servico.ExigibilidadeISS)
                     {
+                        case 5:
+                            dest.infDPS.valores.trib.tribMun.exigSusp = null;
+                            break;
                         case 6:
                             dest.infDPS.valores.trib.tribMun.exigSusp.tpSusp = TSOpExigSuspensa.Item1;
                             break;
@@ -1608,7 +1611,7 @@ namespace plugins
                 Log.WriteLine("Arquivo Encontrado");
                 try
                 {
-                    StreamReader arq = new StreamReader("controle\\" + chave);
+                    using StreamReader arq = new StreamReader("controle\\" + chave);
                     string rpsSerie = arq.ReadLine();
                     string[] partesRpsSerie = rpsSerie.Split('|');
                     var chaveAcesso = arq.ReadLine();

@@ -225,10 +225,11 @@ namespace plugin_beldavikws_rtc.Tests
         }
 
         [Theory]
-        [InlineData(1, 1, "1", "2", "5.00", null)]
-        [InlineData(2, 4, "3", "1", null, null)]
-        [InlineData(2, 7, "1", "1", null, "2")]
-        public void Iss_RetencaoEExigibilidade(sbyte issRetido, sbyte exigibilidade, string tribISSQN, string tpRetISSQN, string pAliq, string tpSusp)
+        [InlineData(1, 1, "1", "2", "5.00", null, null)]
+        [InlineData(2, 4, "3", "1", null, null, null)]
+        [InlineData(2, 5, "2", "1", null, null, "0")]
+        [InlineData(2, 7, "1", "1", null, "2", null)]
+        public void Iss_RetencaoEExigibilidade(sbyte issRetido, sbyte exigibilidade, string tribISSQN, string tpRetISSQN, string pAliq, string tpSusp, string tpImunidade)
         {
             BeltaroEnviarLoteRpsEnvio lote = Lote("lote2.xml");
             Rps(lote).Servico.IssRetido = issRetido;
@@ -240,6 +241,7 @@ namespace plugin_beldavikws_rtc.Tests
             Assert.Equal(tpRetISSQN, Campo(dps, "valores/trib/tribMun/tpRetISSQN"));
             Assert.Equal(pAliq, Campo(dps, "valores/trib/tribMun/pAliq"));
             Assert.Equal(tpSusp, Campo(dps, "valores/trib/tribMun/exigSusp/tpSusp"));
+            Assert.Equal(tpImunidade, Campo(dps, "valores/trib/tribMun/tpImunidade"));
         }
 
         [Fact]
