@@ -696,7 +696,7 @@ namespace nfse_beldavikws_rtc_NFSe_v1_00
 
     public enum TSUF
     {
-        AC, AM, AP, BA, CE, DF, ES, GO, MA, MG, MS, MT, PA,
+        AC, AL, AM, AP, BA, CE, DF, ES, GO, MA, MG, MS, MT, PA,
         PB, PE, PI, PR, RJ, RN, RO, RR, RS, SC, SE, SP, TO,
     }
 }

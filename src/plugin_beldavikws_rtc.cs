@@ -1298,6 +1298,8 @@ namespace plugins
             {
                 case "AC":
                     return TSUF.AC;
+                case "AL":
+                    return TSUF.AL;
                 case "AM":
                     return TSUF.AM;
                 case "AP":
@@ -1359,6 +1361,8 @@ namespace plugins
             {
                 case TSUF.AC:
                     return "AC";
+                case TSUF.AL:
+                    return "AL";
                 case TSUF.AM:
                     return "AM";
                 case TSUF.AP:
