@@ -22,7 +22,7 @@ namespace plugins
             try
             {
                 // Cria XML envio
-                TCNFSe nfse = ConverteEnviarLotePpsEnvio_NFSe(envio, envio.EnviarLoteRpsEnvio);
+                TCNFSe nfse = ConverteEnviarLoteRpsEnvio_NFSe(envio, envio.EnviarLoteRpsEnvio);
                 string xmlEnvioAssinado = AssinaXml(SerializaXml(nfse), certificado);
 
                 // Envia XML NFSe

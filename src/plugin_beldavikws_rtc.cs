@@ -54,11 +54,11 @@ namespace plugins
             Log.WriteLine("plugin_beldavikws_rtc BeltaroConsultarLoteRps " + VERSAO);
             // Cria XML consulta
 
-            string xmlCConsultaAssinado = MontaXmlConsultaNFeAssinado(envio.ConsultarLoteRpsEnvio.Prestador.CpfCnpj.Item.Trim(),
+            string xmlConsultaAssinado = MontaXmlConsultaNFeAssinado(envio.ConsultarLoteRpsEnvio.Prestador.CpfCnpj.Item.Trim(),
                       envio.ConsultarLoteRpsEnvio.Protocolo.Trim(), certificado);
 
             // Consulta XML NFE
-            string respConsultarNFE = RealizaConsultaNFe(url, xmlCConsultaAssinado, certificado);
+            string respConsultarNFE = RealizaConsultaNFe(url, xmlConsultaAssinado, certificado);
 
             try
             {
@@ -142,22 +142,22 @@ namespace plugins
         public void BeltaroConsultarNfseRps(BeltaroConsultarNfseRpsEnvio envio, string url, X509Certificate2 certificado, ref string resposta)
         {
             Log.WriteLine("plugin_beldavikws_rtc BeltaroConsultarNfseRps " + VERSAO);
-            string NumNotaE = "";
-            string SerieE = "";
-            string ChaveAcesso = "";
+            string chaveAcessoControle = "";
+            string numeroRps = "";
+            string serieRps = "";
 
             string chave = envio.ConsultarNfseRpsEnvio.Prestador.CpfCnpj.Item + "." +
                         envio.ConsultarNfseRpsEnvio.IdentificacaoRps.Numero.TrimEnd() + "." +
                         envio.ConsultarNfseRpsEnvio.IdentificacaoRps.Serie.TrimEnd();
 
-            CarregaDados(chave, ref NumNotaE, ref SerieE, ref ChaveAcesso);
+            CarregaDados(chave, ref chaveAcessoControle, ref numeroRps, ref serieRps);
 
             // Cria XML consulta
 
-            string xmlCConsultaAssinado = MontaXmlConsultaNFeAssinado(envio.ConsultarNfseRpsEnvio.Prestador.CpfCnpj.Item, NumNotaE, certificado);
+            string xmlConsultaAssinado = MontaXmlConsultaNFeAssinado(envio.ConsultarNfseRpsEnvio.Prestador.CpfCnpj.Item, chaveAcessoControle, certificado);
 
             // Consulta XML NFE
-            string respConsultarNFE = RealizaConsultaNFe(url, xmlCConsultaAssinado, certificado);
+            string respConsultarNFE = RealizaConsultaNFe(url, xmlConsultaAssinado, certificado);
 
             try
             {
@@ -269,10 +269,10 @@ namespace plugins
             else
             {
                 // Cria XML consulta
-                string xmlCConsultaAssinado = MontaXmlConsultaNFeAssinado(envio.ConsultarNfseFaixaEnvio.Prestador.CpfCnpj.Item, chaveAcesso, certificado);
+                string xmlConsultaAssinado = MontaXmlConsultaNFeAssinado(envio.ConsultarNfseFaixaEnvio.Prestador.CpfCnpj.Item, chaveAcesso, certificado);
 
                 // Consulta XML NFE
-                string respConsultarNFE = RealizaConsultaNFe(url, xmlCConsultaAssinado, certificado);
+                string respConsultarNFE = RealizaConsultaNFe(url, xmlConsultaAssinado, certificado);
 
                 try
                 {
@@ -528,9 +528,9 @@ namespace plugins
         }
 
 
-        private TCNFSe ConverteEnviarLotePpsEnvio_NFSe(BeltaroEnviarLoteRpsEnvio envio, EnviarLoteRpsEnvio orig)
+        private TCNFSe ConverteEnviarLoteRpsEnvio_NFSe(BeltaroEnviarLoteRpsEnvio envio, EnviarLoteRpsEnvio orig)
         {
-            Log.WriteLine("inicio ConverteEnviarLotePpsEnvio_NFSe");
+            Log.WriteLine("inicio ConverteEnviarLoteRpsEnvio_NFSe");
             TCNFSe dest = new TCNFSe();
             TCInfNFSe infNFSe = new TCInfNFSe();
 
@@ -599,7 +599,7 @@ namespace plugins
             }
 
             dest.infNFSe = infNFSe;
-            Log.WriteLine("Fim ConverteEnviarLotePpsEnvio_NFSe 2 retornando return...");
+            Log.WriteLine("Fim ConverteEnviarLoteRpsEnvio_NFSe 2 retornando return...");
             return dest;
         }
 
@@ -609,7 +609,7 @@ namespace plugins
             tcValoresDeclaracaoServico valores = declaracaoOrig.Servico.Valores;
             decimal vValorLiquidoNfse = 0;
             decimal descontoCondicionado = 0;
-            decimal descontoIncodicionado = 0;
+            decimal descontoIncondicionado = 0;
             decimal outrasRetencoes = 0;
             decimal issRetido = 0;
             decimal ValorIr = 0;
@@ -623,7 +623,7 @@ namespace plugins
 
             if (valores.DescontoIncondicionado > 0)
             {
-                descontoIncodicionado = valores.DescontoIncondicionado;
+                descontoIncondicionado = valores.DescontoIncondicionado;
             }
 
             if (valores.ValorIr > 0)
@@ -646,7 +646,7 @@ namespace plugins
                 outrasRetencoes = valores.OutrasRetencoes;
             }
 
-            vValorLiquidoNfse = (valorServicos - descontoCondicionado - descontoIncodicionado - issRetido - ValorIr - ret_vCsll - outrasRetencoes);
+            vValorLiquidoNfse = (valorServicos - descontoCondicionado - descontoIncondicionado - issRetido - ValorIr - ret_vCsll - outrasRetencoes);
 
             return vValorLiquidoNfse.ToString("#0.00");
         }
@@ -808,12 +808,12 @@ namespace plugins
                 endereco_ = null;
                 dest.infDPS.prest.regTrib = new TCRegTrib();
                 dest.infDPS.prest.regTrib.regApTribSNSpecified = false;
-                short opSumpl = 0;
+                short opSimpNac = 0;
 
                 if (declaracaoOrig.OptanteSimplesNacional.Equals(SByte.Parse("2")))
                 {
                     dest.infDPS.prest.regTrib.opSimpNac = TSOpSimpNac.Item1;
-                    opSumpl = 1;
+                    opSimpNac = 1;
                 }
                 else
                 {
@@ -821,21 +821,21 @@ namespace plugins
                     {
                         case 5:
                             dest.infDPS.prest.regTrib.opSimpNac = TSOpSimpNac.Item2;
-                            opSumpl = 2;
+                            opSimpNac = 2;
                             break;
 
                         case 6:
                             dest.infDPS.prest.regTrib.opSimpNac = TSOpSimpNac.Item3;
-                            opSumpl = 3;
+                            opSimpNac = 3;
                             break;
                         default:
                             dest.infDPS.prest.regTrib.opSimpNac = TSOpSimpNac.Item3;
-                            opSumpl = 3;
+                            opSimpNac = 3;
                             break;
                     }
                 }
 
-                if (opSumpl.Equals((short)3))
+                if (opSimpNac.Equals((short)3))
                     dest.infDPS.prest.regTrib.regApTribSNSpecified = true;
 
                 string regApTribSN = FunGenericas.BuscaComplementosConfigurador(envio.EnviarLoteRpsEnvio.LoteRps.CpfCnpj.Item, "regApTribSN").Trim().ToUpper();
@@ -1057,7 +1057,7 @@ namespace plugins
 
                 dest.infDPS.valores.trib.tribMun.pAliq = null;
 
-                if (opSumpl.Equals((short)3) && (dest.infDPS.valores.trib.tribMun.tpRetISSQN.Equals(TSTipoRetISSQN.Item2) ||
+                if (opSimpNac.Equals((short)3) && (dest.infDPS.valores.trib.tribMun.tpRetISSQN.Equals(TSTipoRetISSQN.Item2) ||
                                                dest.infDPS.valores.trib.tribMun.tpRetISSQN.Equals(TSTipoRetISSQN.Item3)))
                     dest.infDPS.valores.trib.tribMun.pAliq = declaracaoOrig.Servico.Valores.Aliquota.ToString().Replace(",", ".");
 
@@ -1124,7 +1124,7 @@ namespace plugins
                 TCTribFederal tribFederal = new TCTribFederal();
                 TCTribOutrosPisCofins pisCofins = new TCTribOutrosPisCofins();
                 pisCofins.tpRetPisCofinsSpecified = true;
-                pisCofins.tpRetPisCofins = RetornaTpRetPisConfins(declaracaoOrig.Servico.tpRetPisCofins);
+                pisCofins.tpRetPisCofins = RetornaTpRetPisCofins(declaracaoOrig.Servico.tpRetPisCofins);
 
                 decimal ret_vOutrosTributos = 0;
 
@@ -1216,7 +1216,7 @@ namespace plugins
 
                 dest.infDPS.valores.trib.totTrib = new TCTribTotal();
 
-                if (opSumpl.Equals((short)2) || opSumpl.Equals((short)3))
+                if (opSimpNac.Equals((short)2) || opSimpNac.Equals((short)3))
                 {
                     TCTribTotalMonet totTribFederalEstadualMunicipal = new TCTribTotalMonet();
 
@@ -1720,7 +1720,7 @@ namespace plugins
         /// </summary>
         /// <param name="tpRetPisCofins"></param>
         /// <returns>Novo Valor.</returns>
-        public static TSTipoRetPISCofins RetornaTpRetPisConfins(string tpRetPisCofins)
+        public static TSTipoRetPISCofins RetornaTpRetPisCofins(string tpRetPisCofins)
         {
             if (String.IsNullOrEmpty(tpRetPisCofins))
                 return TSTipoRetPISCofins.Item0;
