@@ -636,7 +636,7 @@ namespace plugins
                 ValorCsll = valores.ValorCsll;
             }
 
-            if (valores.ValorIss > 0 && declaracaoOrig.Servico.IssRetido.Equals(SByte.Parse("1")))
+            if (valores.ValorIss > 0 && declaracaoOrig.Servico.IssRetido == 1)
             {
                 issRetido = valores.ValorIss;
             }
@@ -810,7 +810,7 @@ namespace plugins
                 dest.infDPS.prest.regTrib.regApTribSNSpecified = false;
                 short opSimpNac = 0;
 
-                if (declaracaoOrig.OptanteSimplesNacional.Equals(SByte.Parse("2")))
+                if (declaracaoOrig.OptanteSimplesNacional == 2)
                 {
                     dest.infDPS.prest.regTrib.opSimpNac = TSOpSimpNac.Item1;
                     opSimpNac = 1;
@@ -835,7 +835,7 @@ namespace plugins
                     }
                 }
 
-                if (opSimpNac.Equals((short)3))
+                if (opSimpNac == 3)
                     dest.infDPS.prest.regTrib.regApTribSNSpecified = true;
 
                 string regApTribSN = FunGenericas.BuscaComplementosConfigurador(envio.EnviarLoteRpsEnvio.LoteRps.CpfCnpj.Item, "regApTribSN").Trim().ToUpper();
@@ -1057,16 +1057,16 @@ namespace plugins
 
                 dest.infDPS.valores.trib.tribMun.pAliq = null;
 
-                if (opSimpNac.Equals((short)3) && (dest.infDPS.valores.trib.tribMun.tpRetISSQN.Equals(TSTipoRetISSQN.Item2) ||
+                if (opSimpNac == 3 && (dest.infDPS.valores.trib.tribMun.tpRetISSQN.Equals(TSTipoRetISSQN.Item2) ||
                                                dest.infDPS.valores.trib.tribMun.tpRetISSQN.Equals(TSTipoRetISSQN.Item3)))
                     dest.infDPS.valores.trib.tribMun.pAliq = declaracaoOrig.Servico.Valores.Aliquota.ToString().Replace(",", ".");
 
                 dest.infDPS.valores.trib.tribMun.tpImunidadeSpecified = false;
 
                 //5 == Imunidade, 6 e 7 == Exigibilidade Suspensa
-                if (declaracaoOrig.Servico.ExigibilidadeISS.Equals((SByte.Parse("5"))) || declaracaoOrig.Servico.ExigibilidadeISS.Equals((SByte.Parse("6"))) || declaracaoOrig.Servico.ExigibilidadeISS.Equals((SByte.Parse("7"))))
+                if (declaracaoOrig.Servico.ExigibilidadeISS == 5 || declaracaoOrig.Servico.ExigibilidadeISS == 6 || declaracaoOrig.Servico.ExigibilidadeISS == 7)
                 {
-                    dest.infDPS.valores.trib.tribMun.tpImunidadeSpecified = declaracaoOrig.Servico.ExigibilidadeISS.Equals((SByte.Parse("5")));
+                    dest.infDPS.valores.trib.tribMun.tpImunidadeSpecified = declaracaoOrig.Servico.ExigibilidadeISS == 5;
                     dest.infDPS.valores.trib.tribMun.exigSusp = new TCExigSuspensa();
 
                     string tpImunidadeISS = FunGenericas.BuscaCampoComplementoRps(envio, "tpImunidadeISS", infRps.IdentificacaoRps.Numero, infRps.IdentificacaoRps.Serie, Convert.ToInt32(infRps.IdentificacaoRps.Tipo));
@@ -1216,7 +1216,7 @@ namespace plugins
 
                 dest.infDPS.valores.trib.totTrib = new TCTribTotal();
 
-                if (opSimpNac.Equals((short)2) || opSimpNac.Equals((short)3))
+                if (opSimpNac == 2 || opSimpNac == 3)
                 {
                     TCTribTotalMonet totTribFederalEstadualMunicipal = new TCTribTotalMonet();
 
