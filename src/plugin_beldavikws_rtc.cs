@@ -475,9 +475,7 @@ namespace plugins
 
             dest.versao = "1.00";
 
-            DateTime ti = DateTime.Now;
-            string strTimeZone = "zzz";
-            strTimeZone = ti.ToString(strTimeZone);
+            string strTimeZone = DateTime.Now.ToString("zzz");
 
             info.ambGer = nfse_beldavikws_rtc_Evento.V1_00.TSAmbGeradorEvt.Item1;
             info.verAplic = "1";
@@ -538,9 +536,7 @@ namespace plugins
             {
                 dest.versao = "1.00";
                 string tpinsc = "1";
-                DateTime ti = DateTime.Now;
-                string strTimeZone = "zzz";
-                strTimeZone = ti.ToString(strTimeZone);
+                string strTimeZone = DateTime.Now.ToString("zzz");
                 tcInfDeclaracaoPrestacaoServico declaracaoOrig = orig.LoteRps.ListaRps[i].InfDeclaracaoPrestacaoServico;
 
                 infNFSe.xLocEmi = envio.ComplementoLote.NomeMunicipioPrestador;
@@ -663,13 +659,10 @@ namespace plugins
             dest.infDPS.valores.trib.totTrib = new TCTribTotal();
 
             dest.versao = "1.00";
-            DateTime ti = DateTime.Now;
-            string strTimeZone = "zzz";
-            strTimeZone = ti.ToString(strTimeZone);
+            string strTimeZone = DateTime.Now.ToString("zzz");
 
             int offset = DateTimeOffset.Now.Offset.Hours;
-            int i = 0;
-            for (; i < orig.LoteRps.QuantidadeRps; i++)
+            for (int i = 0; i < orig.LoteRps.QuantidadeRps; i++)
             {
                 tcInfRps infRps = orig.LoteRps.ListaRps[i].InfDeclaracaoPrestacaoServico.Rps;
                 tcInfDeclaracaoPrestacaoServico declaracaoOrig = orig.LoteRps.ListaRps[i].InfDeclaracaoPrestacaoServico;
@@ -765,8 +758,7 @@ namespace plugins
 
                 }
 
-                string tpemit = dest.infDPS.tpEmit.ToString();
-                if (tpemit.Equals("Item1"))
+                if (dest.infDPS.tpEmit == TSEmitenteDPS.Item1)
                 {
                     dest.infDPS.prest = new TCInfoPrestador();
                     dest.infDPS.prest.Item = declaracaoOrig.Prestador.CpfCnpj.Item;
@@ -775,10 +767,7 @@ namespace plugins
                     dest.infDPS.prest.IM = naoEnviarInscricaoMunicipalPrestador.ToLower() == "sim" ? null : declaracaoOrig.Prestador.InscricaoMunicipal;
                     dest.infDPS.prest.email = envio.ComplementoLote.DadosPrestador.Contato.Email;
                     dest.infDPS.prest.fone = envio.ComplementoLote.DadosPrestador.Contato.Telefone;
-                    dest.infDPS.prest.end = new TCEndereco();
                     dest.infDPS.prest.end = null;
-                    TCEnderNac endereco = new TCEnderNac();
-                    endereco = null;
                 }
 
                 else
@@ -804,8 +793,6 @@ namespace plugins
                     dest.infDPS.prest.end.Item = endereco;
                 }
 
-                TCEnderExt endereco_ = new TCEnderExt();
-                endereco_ = null;
                 dest.infDPS.prest.regTrib = new TCRegTrib();
                 dest.infDPS.prest.regTrib.regApTribSNSpecified = false;
                 short opSimpNac = 0;
@@ -983,21 +970,15 @@ namespace plugins
                 if (!String.IsNullOrEmpty(codIntContrib))
                     dest.infDPS.serv.cServ.cIntContrib = codIntContrib;
 
-                dest.infDPS.serv.comExt = new TCComExterior();
                 dest.infDPS.serv.comExt = null;
-                dest.infDPS.serv.lsadppu = new TCLocacaoSublocacao();
                 dest.infDPS.serv.lsadppu = null;
-                dest.infDPS.serv.obra = new TCInfoObra();
                 dest.infDPS.serv.obra = null;
-                dest.infDPS.serv.atvEvento = new TCAtvEvento();
                 dest.infDPS.serv.atvEvento = null;
-                dest.infDPS.serv.explRod = new TCExploracaoRodoviaria();
                 dest.infDPS.serv.explRod = null;
-                dest.infDPS.serv.infoCompl = new TCInfoCompl();
                 dest.infDPS.serv.infoCompl = null;
                 dest.infDPS.valores = new TCInfoValores();
                 dest.infDPS.valores.vServPrest = new TCVServPrest();
-                if (tpemit.Equals("Item1"))
+                if (dest.infDPS.tpEmit == TSEmitenteDPS.Item1)
                 {
                     dest.infDPS.valores.vServPrest.vReceb = null;
                 }
@@ -1015,7 +996,6 @@ namespace plugins
                     dest.infDPS.valores.vDescCondIncond.vDescCond = declaracaoOrig.Servico.Valores.DescontoCondicionado <= 0 ? null : declaracaoOrig.Servico.Valores.DescontoCondicionado.ToString().Replace(",", ".");
                 }
 
-                dest.infDPS.valores.vDedRed = new TCInfoDedRed();
                 dest.infDPS.valores.vDedRed = null;
 
                 dest.infDPS.valores.trib = new TCInfoTributacao();
@@ -1040,7 +1020,6 @@ namespace plugins
                         break;
                 }
 
-                dest.infDPS.valores.trib.tribMun.BM = new TCBeneficioMunicipal();
                 dest.infDPS.valores.trib.tribMun.BM = null;
 
                 switch (declaracaoOrig.Servico.IssRetido)
@@ -1230,7 +1209,6 @@ namespace plugins
                 else
                 {
                     TSTipoIndTotTrib totTribFederalEstadualMunicipal = TSTipoIndTotTrib.Item0;
-                    totTribFederalEstadualMunicipal = TSTipoIndTotTrib.Item0;
                     dest.infDPS.valores.trib.totTrib.Item = totTribFederalEstadualMunicipal;
                 }
 
